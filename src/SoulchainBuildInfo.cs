@@ -1,0 +1,9 @@
+internal static class SoulchainBuildInfo
+{
+    public const string Product = "soulchain";
+    public const string Version = "0.1.0-beta.291";
+    public const string Display = "SOULCHAIN PUBLIC 291";
+    public const string Build = "soulchain-0.1.0-beta.291";
+    public const string BetaConfiguration = "{\"schema\":1,\"environment\":\"beta\",\"enabled\":false,\"registrationMode\":\"disabled\",\"accountCreation\":false,\"databaseEnvironment\":\"beta\",\"installNamespace\":\"beta\"}";
+    public const string PublicConfiguration = "{\n  \"schema\": 1,\n  \"environment\": \"public\",\n  \"displayName\": \"SOUL CHAIN\",\n  \"launcherVariant\": \"public\",\n  \"releaseChannel\": \"public\",\n  \"registrationMode\": \"open\",\n  \"allowedLoginRoles\": [\"PLAYER\", \"PLAYER_ALL\", \"BETA\", \"BETA_ALL\", \"CREATOR\"],\n  \"accountCreation\": true,\n  \"databaseEnvironment\": \"public\",\n  \"installNamespace\": \"public\",\n  \"enabled\": true,\n  \"provisioningStatus\": \"api-database-ready-release-promotion-required\",\n  \"host\": \"203.0.113.10\",\n  \"apiBaseUrl\": \"https://203.0.113.10:8443/deltarune-survey-online-russia\",\n  \"manifestUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/latest.json\",\n  \"artifactBaseUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/versions\",\n  \"transitionBaseUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/versions\",\n  \"apiRoot\": \"/opt/soulchain-public\",\n  \"service\": \"soulchain-public.service\",\n  \"environmentFile\": \"/etc/soulchain/soulchain-public.env\",\n  \"releaseRoot\": \"/srv/soulchain-public/releases\",\n  \"databasePlacement\": \"same-host-private-postgresql\",\n  \"sshKeyName\": \"SSH-PUBLIC-SOUL-CHAIN\",\n  \"apiPort\": 8868,\n  \"maxConnections\": 5000,\n  \"maxPlayersPerLobby\": 5000,\n  \"defaultPublicLobbyCapacity\": 30,\n  \"futureAcceptanceTarget\": 5000,\n  \"capacityVerified\": true\n}\n";
+}
