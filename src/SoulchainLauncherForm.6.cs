@@ -222,5 +222,5 @@ internal sealed partial class SoulchainLauncherForm : Form
             return canSave;
         }
     }
-    private enum LauncherPhase { Starting, CheckingUpdate, Ready, Offline, Updating, Launching }
+    private enum LauncherPhase { Starting, CheckingUpdate, Ready, Offline, Updating, Launching, Blocked }
 }

@@ -106,7 +106,7 @@ internal sealed partial class SoulchainLauncherForm : Form {
         } catch (Exception ex) {
             SetupLog.Write("ЛАУНЧЕР: восстановление identity runner отложено до обновления: " + ex.Message);
         }
-        launchAfterInitialize = args.Any(IsLaunchArgument);
+        launchAfterInitialize = args.Any(IsLaunchAfterUpdateArgument);
         Text = "SOUL CHAIN - LAUNCHER";
         BackColor = Color.Black;
         DoubleBuffered = true;
@@ -125,22 +125,22 @@ internal sealed partial class SoulchainLauncherForm : Form {
         MouseDown += OnMouseDown;
         MouseMove += OnCanvasMouseMove;
         MouseLeave += OnCanvasMouseLeave;
-        KeyDown += OnCanvasKeyDown;
+        KeyDown += OnLauncherKeyDown;
         Shown += OnLauncherShown;
-        Resize += OnCanvasResize;
+        Resize += OnLauncherResize;
         trayIcon.Icon = AppIcon;
         trayIcon.Text = "SOUL CHAIN - LAUNCHER";
         trayIcon.Visible = false;
         var trayMenu = new ContextMenuStrip();
-        trayMenu.Items.Add("Открыть", null, OnTrayOpen);
-        trayMenu.Items.Add("Выйти", null, OnTrayExit);
+        trayMenu.Items.Add("Открыть", null, OnTrayOpenClick);
+        trayMenu.Items.Add("Выйти", null, OnTrayExitClick);
         trayIcon.ContextMenuStrip = trayMenu;
-        trayIcon.DoubleClick += OnTrayDoubleClick;
+        trayIcon.DoubleClick += OnTrayIconDoubleClick;
         updateAnimationTimer.Interval = 120;
         updateAnimationTimer.Tick += OnUpdateAnimationTick;
         updateAnimationTimer.Start();
         FormClosing += OnFormClosing;
-        FormClosed += OnLauncherFormClosed;
+        FormClosed += OnLauncherClosed;
     }
 
     internal static bool EnsureBetaInstallationAccess(SetupOptions options, bool interactive) {

@@ -42,9 +42,10 @@ namespace CalneFen.Setup
         private static Configuration ReadConfiguration(string name)
         {
             if (name != "beta" && name != "public") throw new InvalidDataException("Неизвестное окружение.");
-            string text = name == "beta"
-                ? "{\"schema\":1,\"environment\":\"beta\",\"enabled\":false,\"registrationMode\":\"disabled\",\"accountCreation\":false,\"databaseEnvironment\":\"beta\",\"installNamespace\":\"beta\"}"
-                : "{\n  \"schema\": 1,\n  \"environment\": \"public\",\n  \"displayName\": \"SOUL CHAIN\",\n  \"launcherVariant\": \"public\",\n  \"releaseChannel\": \"public\",\n  \"registrationMode\": \"open\",\n  \"allowedLoginRoles\": [\"PLAYER\", \"PLAYER_ALL\", \"BETA\", \"BETA_ALL\", \"CREATOR\"],\n  \"accountCreation\": true,\n  \"databaseEnvironment\": \"public\",\n  \"installNamespace\": \"public\",\n  \"enabled\": true,\n  \"provisioningStatus\": \"api-database-ready-release-promotion-required\",\n  \"host\": \"203.0.113.10\",\n  \"apiBaseUrl\": \"https://203.0.113.10:8443/deltarune-survey-online-russia\",\n  \"manifestUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/latest.json\",\n  \"artifactBaseUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/versions\",\n  \"transitionBaseUrl\": \"https://203.0.113.10:8443/soulchain-public/releases/versions\",\n  \"apiRoot\": \"/opt/soulchain-public\",\n  \"service\": \"soulchain-public.service\",\n  \"environmentFile\": \"/etc/soulchain/soulchain-public.env\",\n  \"releaseRoot\": \"/srv/soulchain-public/releases\",\n  \"databasePlacement\": \"same-host-private-postgresql\",\n  \"sshKeyName\": \"SSH-PUBLIC-SOUL-CHAIN\",\n  \"apiPort\": 8868,\n  \"maxConnections\": 5000,\n  \"maxPlayersPerLobby\": 5000,\n  \"defaultPublicLobbyCapacity\": 30,\n  \"futureAcceptanceTarget\": 5000,\n  \"capacityVerified\": true\n}\n";
+            string text = name == "beta" ? SoulchainBuildInfo.BetaConfiguration : SoulchainBuildInfo.PublicConfiguration;
+            // SOULCHAIN_GATEWAY (host:port) points the configured gateway at another server, such as a local stand-in.
+            string gateway = Environment.GetEnvironmentVariable("SOULCHAIN_GATEWAY");
+            if (!string.IsNullOrWhiteSpace(gateway)) text = text.Replace("203.0.113.10:8443", gateway.Trim());
             var configuration = new JavaScriptSerializer().Deserialize<Configuration>(text);
             if (configuration == null || configuration.schema != 1 || configuration.environment != name)
                 throw new InvalidDataException("Повреждена конфигурация окружения лаунчера.");
