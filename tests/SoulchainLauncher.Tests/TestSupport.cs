@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// Tests share static state (the selected environment, the bridge, named pipes), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class TestSupport
+{
+    // The stand-in game server's address (README: SOULCHAIN_GATEWAY); nothing calls the configured public address.
+    internal static string Gateway
+    {
+        get
+        {
+            string value = Environment.GetEnvironmentVariable("SOULCHAIN_GATEWAY");
+            if (String.IsNullOrWhiteSpace(value))
+            {
+                value = "127.0.0.1:8443";
+                Environment.SetEnvironmentVariable("SOULCHAIN_GATEWAY", value);
+            }
+            return value;
+        }
+    }
+
+    internal static string NewDirectory(string name)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "soulchain-tests", name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    // A DELTARUNE folder as Steam leaves it: data.win, DELTARUNE.exe and the chapter folders.
+    internal static string FakeGameRoot()
+    {
+        string root = NewDirectory("game");
+        File.WriteAllText(Path.Combine(root, "data.win"), "vanilla data");
+        File.WriteAllText(Path.Combine(root, "DELTARUNE.exe"), "vanilla runner");
+        for (int chapter = 1; chapter <= 5; chapter++)
+            Directory.CreateDirectory(Path.Combine(root, "chapter" + chapter + "_windows"));
+        return root;
+    }
+
+    internal static object Call(object target, string name, params object[] args)
+    {
+        Type type = target as Type ?? target.GetType();
+        MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        try { return method.Invoke(target is Type ? null : target, args); }
+        catch (TargetInvocationException error) { throw error.InnerException; }
+    }
+
+    internal static T Get<T>(object target, string name)
+    {
+        return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+    }
+
+    internal static void Set(object target, string name, object value)
+    {
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+
+    // Runs a form on its own STA thread with a message loop, hands it to drive on that thread, then closes it.
+    internal static void OnUiThread(Func<Form> create, Action<Form> drive)
+    {
+        Exception failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                using (Form form = create())
+                {
+                    form.Shown += delegate
+                    {
+                        try { drive(form); }
+                        catch (Exception error) { failure = error; }
+                        finally { form.BeginInvoke((MethodInvoker)form.Dispose); }
+                    };
+                    Application.Run(form);
+                }
+            }
+            catch (Exception error) { failure = failure ?? error; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("The window did not finish.");
+        if (failure != null) throw new Exception("UI step failed", failure);
+    }
+
+    // Pumps window messages until the condition holds or the time runs out.
+    internal static bool WaitUntil(Func<bool> condition, int milliseconds = 15000)
+    {
+        DateTime deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (condition()) return true;
+            Application.DoEvents();
+            Thread.Sleep(25);
+        }
+        return condition();
+    }
+}
