@@ -292,6 +292,9 @@ namespace CalneFen.Setup
             catch (UnauthorizedAccessException)
             {
             }
+            catch (ArgumentException)
+            {
+            }
             return 0;
         }
     }
