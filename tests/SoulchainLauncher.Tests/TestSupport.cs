@@ -75,7 +75,13 @@ internal static class TestSupport
                     {
                         try { drive(form); }
                         catch (Exception error) { failure = error; }
-                        finally { form.BeginInvoke((MethodInvoker)form.Dispose); }
+                        finally
+                        {
+                            // The launcher closes for real (not to the tray), ending its agent session and bridge ownership.
+                            FieldInfo force = form.GetType().GetField("forceClose", BindingFlags.Instance | BindingFlags.NonPublic);
+                            if (force != null) force.SetValue(form, true);
+                            form.BeginInvoke((MethodInvoker)form.Close);
+                        }
                     };
                     Application.Run(form);
                 }
