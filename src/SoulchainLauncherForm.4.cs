@@ -23,8 +23,8 @@ sealed partial class SoulchainLauncherForm : Form {
             Icon=SoulchainLauncherForm.AppIcon; ShowIcon=true; Font = new Font("Segoe UI", 10F); LoadPreferences();
             var title = new Label { Text="НАСТРОЙКИ", Left=26, Top=18, Width=500, Height=40, Font=new Font("Segoe UI",22F,FontStyle.Bold), ForeColor=Color.White }; Controls.Add(title);
             var version = new Label { Text=displayedVersion, Left=770, Top=30, Width=160, Height=24, TextAlign=ContentAlignment.MiddleRight, ForeColor=Color.Silver }; Controls.Add(version);
-            var tabs = new TabControl { Left=20, Top=70, Width=940, Height=520, Appearance=TabAppearance.Normal, DrawMode=TabDrawMode.OwnerDrawFixed, ItemSize=new Size(174,38), SizeMode=TabSizeMode.Fixed };
-            tabs.DrawItem += DrawTab; tabs.TabPages.Add(BuildAccountPage()); tabs.TabPages.Add(BuildGeneralPage()); tabs.TabPages.Add(BuildUpdatesPage()); tabs.TabPages.Add(BuildInstallationPage()); tabs.TabPages.Add(BuildAboutPage()); Controls.Add(tabs);
+            var tabs = new TabControl { Left=20, Top=70, Width=940, Height=520, Appearance=TabAppearance.Normal, DrawMode=TabDrawMode.OwnerDrawFixed, ItemSize=new Size(154,38), SizeMode=TabSizeMode.Fixed };
+            tabs.DrawItem += DrawTab; tabs.TabPages.Add(BuildAccountPage()); tabs.TabPages.Add(BuildGeneralPage()); tabs.TabPages.Add(BuildControlsPage()); tabs.TabPages.Add(BuildUpdatesPage()); tabs.TabPages.Add(BuildInstallationPage()); tabs.TabPages.Add(BuildAboutPage()); Controls.Add(tabs);
             var done = HubButton("ГОТОВО", 810, 600, 150, 36, true); done.Click += delegate { SavePreferences(); DialogResult = DialogResult.OK; Close(); }; Controls.Add(done);
             AcceptButton=done;
             FormClosing += delegate { SavePreferences(); };
