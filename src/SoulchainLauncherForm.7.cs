@@ -83,16 +83,16 @@ internal sealed partial class SoulchainLauncherForm : Form
 
         PaintServer(g, betaServerButton, "ТЕСТОВЫЙ", "beta", betaServerOnline);
         PaintServer(g, publicServerButton, "ОСНОВНОЙ", "public", publicServerOnline);
-        PaintButton(g, launchVanilla, "ИГРАТЬ В ОРИГИНАЛЬНУЮ DELTARUNE", smallBoldFont, false);
+        PaintButton(g, launchVanilla, "ORIGINAL DELTARUNE", smallBoldFont, false);
 
         bool busy = phase == LauncherPhase.Starting || phase == LauncherPhase.CheckingUpdate || phase == LauncherPhase.Updating;
         PaintButton(g, launchSoul, null, null, !busy);
         Brush ink = busy ? Brushes.White : Brushes.Black;
-        string label = phase == LauncherPhase.Updating ? "ОБНОВЛЕНИЕ " + updateProgress + "%" : busy ? "ПОДОЖДИТЕ…" : "ИГРАТЬ";
+        string label = phase == LauncherPhase.Updating ? "ОБНОВЛЕНИЕ " + updateProgress + "%" : busy ? "ПОДОЖДИТЕ…" : "ЗАПУСТИТЬ SOUL CHAIN";
         string status = phase == LauncherPhase.Updating && !string.IsNullOrWhiteSpace(updateDetail) ? updateDetail : launcherStatus;
         using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip })
         {
-            g.DrawString(label, busy ? navFont : titleFont, ink, new RectangleF(launchSoul.X, launchSoul.Y + 2, launchSoul.Width, 44), format);
+            g.DrawString(label, navFont, ink, new RectangleF(launchSoul.X, launchSoul.Y + 2, launchSoul.Width, 44), format);
             g.DrawString(status, smallFont, ink, new RectangleF(launchSoul.X, launchSoul.Y + 44, launchSoul.Width, 16), format);
         }
         if (phase == LauncherPhase.Updating || phase == LauncherPhase.CheckingUpdate)
