@@ -383,7 +383,11 @@ internal sealed partial class SoulchainLauncherForm : Form
                 MessageBoxIcon.Error);
             return;
         }
+        LaunchLicensedSoulchain();
+    }
 
+    private void LaunchLicensedSoulchain()
+    {
         if (token == null)
         {
             page = "ACCOUNT";
