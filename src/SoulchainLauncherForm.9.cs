@@ -168,10 +168,13 @@ internal sealed partial class SoulchainLauncherForm : Form
             PublishUpdateProgress(100, repair ? "УСТАНОВКА ВОССТАНОВЛЕНА" : "ОБНОВЛЕНИЕ УСТАНОВЛЕНО");
             return;
         }
-        MessageBox.Show(UserError(failure), repair ? "SOUL CHAIN - ВОССТАНОВЛЕНИЕ" : "SOUL CHAIN - ОБНОВЛЕНИЕ",
-            MessageBoxButtons.OK, MessageBoxIcon.Error);
-        launcherStatus = (repair ? "ВОССТАНОВЛЕНИЕ НЕ ВЫПОЛНЕНО" : "ОБНОВЛЕНИЕ НЕ ВЫПОЛНЕНО") + " — РАБОЧАЯ ВЕРСИЯ СОХРАНЕНА";
-        Invalidate();
+        // Queued behind the progress that the last animation tick may still have queued.
+        BeginInvoke((MethodInvoker)(() => {
+            launcherStatus = repair ? "ВОССТАНОВЛЕНИЕ НЕ ВЫПОЛНЕНО" : "ОБНОВЛЕНИЕ НЕ ВЫПОЛНЕНО";
+            Invalidate();
+            MessageBox.Show(UserError(failure), repair ? "SOUL CHAIN - ВОССТАНОВЛЕНИЕ" : "SOUL CHAIN - ОБНОВЛЕНИЕ",
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }));
     }
 
     // /bridge-updater/start leaves a request in the mailbox; it is taken once the launcher is up and no check runs.
