@@ -71,8 +71,12 @@ internal static class TestSupport
             {
                 using (Form form = create())
                 {
+                    bool shown = false;
                     form.Shown += delegate
                     {
+                        // Mono raises Shown again on every Show (a restore from the tray): drive once.
+                        if (shown) return;
+                        shown = true;
                         try { drive(form); }
                         catch (Exception error) { failure = error; }
                         finally

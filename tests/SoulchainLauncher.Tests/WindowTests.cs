@@ -19,14 +19,10 @@ public class WindowTests
     }
 
     // Runs the launcher, waits for its start to settle, and closes every dialog it opens, noting what each said.
-    // Mono raises Shown again on every Show (RestoreFromTray), so the drive runs only the first time.
     static void Drive(string root, Action<SoulchainLauncherForm, List<string>> drive)
     {
-        bool started = false;
         TestSupport.OnUiThread(() => NewLauncher(root), form =>
         {
-            if (started) return;
-            started = true;
             var launcher = (SoulchainLauncherForm)form;
             var seen = new List<string>();
             using (var timer = new Timer { Interval = 100 })
@@ -100,7 +96,7 @@ public class WindowTests
         Drive(TestSupport.FakeGameRoot(), (form, seen) =>
         {
             bool quit = false;
-            form.FormClosing += (s, e) => { quit = !e.Cancel; e.Cancel = true; };
+            form.FormClosing += (s, e) => { if (quit) return; quit = !e.Cancel; e.Cancel = true; };
             var tray = TestSupport.Get<NotifyIcon>(form, "trayIcon");
 
             TestSupport.Call(form, "WriteLauncherPreference", "close_to_tray", true);
