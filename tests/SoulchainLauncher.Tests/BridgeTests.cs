@@ -15,17 +15,16 @@ using Xunit;
 // Launcher start, account and the bridge program against the stand-in game server (stubs/GameServer/start.sh).
 public class BridgeTests
 {
-    private static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
     private static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
 
     [Fact]
     public void LauncherComesUpReadyOnlineRefusesBetaAndGoesOfflineWithTheServer()
     {
         string shared = TestSupport.Gateway;
-        int port = FreePort();
+        int port = TestSupport.FreePort();
         string manifest = Path.Combine(TestSupport.NewDirectory("manifest"), "latest.json");
         File.WriteAllText(manifest, "{\"schema\":1,\"product\":\"soulchain\",\"environment\":\"public\",\"version\":\"0.1.0-beta.292\",\"notes\":[\"Новое\"]}");
-        int server = StartStandIn(port, "--manifest \"" + manifest + "\"");
+        int server = TestSupport.StartStandIn(port, "--manifest \"" + manifest + "\"");
         Environment.SetEnvironmentVariable("SOULCHAIN_GATEWAY", "127.0.0.1:" + port);
         try
         {
@@ -103,8 +102,8 @@ public class BridgeTests
     public void BridgeProgramAnswersHealthGuardsOwnersAndHostAndForwards()
     {
         Assert.NotNull(TestSupport.Gateway);
-        int port = FreePort();
-        string exe = Path.Combine(Repo, "bridge", "bin", Configuration, "net48", "SoulchainBridge.exe");
+        int port = TestSupport.FreePort();
+        string exe = Path.Combine(TestSupport.Repo, "bridge", "bin", Configuration, "net48", "SoulchainBridge.exe");
         using (Process bridge = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --listen-port " + port) { UseShellExecute = false }))
         {
             try
@@ -141,7 +140,7 @@ public class BridgeTests
     }
 
     // Answers the dialogs the launcher opens, in order; each step acts on an open dialog and says whether it did.
-    private static void Answer(params Func<Form, bool>[] steps)
+    internal static void Answer(params Func<Form, bool>[] steps)
     {
         var queue = new Queue<Func<Form, bool>>(steps);
         var timer = new Timer { Interval = 100 };
@@ -154,7 +153,7 @@ public class BridgeTests
         timer.Start();
     }
 
-    private static bool Fill(Form form, string username, string password, string confirmation)
+    internal static bool Fill(Form form, string username, string password, string confirmation)
     {
         if (form.GetType().Name != "AccountForm") return false;
         TestSupport.Get<TextBox>(form, "username").Text = username;
@@ -174,39 +173,21 @@ public class BridgeTests
     }
 
     // Mono's message box keeps its text in msgbox_text; other dialogs show it in labels.
-    private static string Message(Form form)
+    internal static string Message(Form form)
     {
         FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
         return text != null ? (string)text.GetValue(form) : string.Join(" ", form.Controls.OfType<Label>().Select(label => label.Text));
     }
 
-    private static string Error(Form form)
+    internal static string Error(Form form)
     {
         return form.GetType().Name == "AccountForm" ? TestSupport.Get<Label>(form, "error").Text : "";
     }
 
-    private static bool Close(Form form)
+    internal static bool Close(Form form)
     {
         form.BeginInvoke((MethodInvoker)form.Close);
         return true;
-    }
-
-    private static int StartStandIn(int port, string arguments)
-    {
-        var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "GameServer", "start.sh") + "\" " + arguments) { UseShellExecute = false };
-        info.EnvironmentVariables["SOULCHAIN_GATEWAY"] = "127.0.0.1:" + port;
-        using (Process start = Process.Start(info)) { start.WaitForExit(); Assert.Equal(0, start.ExitCode); }
-        string home = Environment.GetEnvironmentVariable("SOULCHAIN_STUB_HOME") ?? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".soulchain-stub");
-        return int.Parse(File.ReadAllText(Path.Combine(home, "server-" + port + ".pid")).Trim());
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static string Raw(int port, string method, string path, string host)

@@ -12,11 +12,6 @@ using Xunit;
 // Launch Soul Chain past the licence gate against a local release and a stand-in server that serves its build.
 public class LaunchTests
 {
-    // BridgeTests' helpers: the stand-in on a free port, and answering the dialogs the launcher opens.
-    private static object Bridge(string name, params object[] args) { return TestSupport.Call(typeof(BridgeTests), name, args); }
-
-    private static void Answer(params Func<Form, bool>[] steps) { Bridge("Answer", (object)steps); }
-
     [Fact]
     public void LogsInLaunchesTheRunnerWithLobbiesAndStopsOnTheAgentsBrokenAnswer()
     {
@@ -25,8 +20,8 @@ public class LaunchTests
         AppPaths.TestLocalDataRoot = TestSupport.NewDirectory("data");
         var release = TestRelease.Build(1);
         Assert.Equal(0, release.Run(root));
-        int port = (int)Bridge("FreePort");
-        int server = (int)Bridge("StartStandIn", port, "--build " + release.GameBuild + " --network-contract " + TestRelease.NetworkContract + " --lobbies 120");
+        int port = TestSupport.FreePort();
+        int server = TestSupport.StartStandIn(port, "--build " + release.GameBuild + " --network-contract " + TestRelease.NetworkContract + " --lobbies 120");
         Environment.SetEnvironmentVariable("SOULCHAIN_GATEWAY", "127.0.0.1:" + port);
         Directory.CreateDirectory(ReleaseEnvironment.UserDataRoot);
         File.WriteAllText(Path.Combine(ReleaseEnvironment.UserDataRoot, "launcher.ini"), "background_updates=False\n");
@@ -38,7 +33,7 @@ public class LaunchTests
                 TestSupport.Call(form, "Request", "POST", "/auth/register", new Dictionary<string, object> { ["username"] = user, ["password"] = "secret12" }, null);
                 TestSupport.Set(form, "token", null);
                 // Logged out, the launch opens the login first and goes on once it succeeds.
-                Answer(f => (bool)Bridge("Fill", f, user, "secret12", null));
+                BridgeTests.Answer(f => BridgeTests.Fill(f, user, "secret12", null));
                 TestSupport.Call(form, "LaunchLicensedSoulchain");
                 Assert.False(form.Visible);
                 Assert.True(TestSupport.WaitUntil(() => TestSupport.Get<string>(form, "launcherStatus") == "ГОТОВО К ЗАПУСКУ", 30000));
@@ -60,7 +55,7 @@ public class LaunchTests
                 bytes[0] ^= 1;
                 File.WriteAllBytes(data, bytes);
                 string message = null;
-                Answer(f => (message = (string)Bridge("Message", f)) != null && (bool)Bridge("Close", f));
+                BridgeTests.Answer(f => (message = BridgeTests.Message(f)) != null && BridgeTests.Close(f));
                 TestSupport.Call(form, "LaunchLicensedSoulchain");
                 Assert.Equal("Файл Soul Chain повреждён: castle-town/data.win. Выполните восстановление Soul Chain.", message);
                 Assert.Equal("ЗАПУСК НЕ ВЫПОЛНЕН — ПРОВЕРЬТЕ СООБЩЕНИЕ", TestSupport.Get<string>(form, "launcherStatus"));

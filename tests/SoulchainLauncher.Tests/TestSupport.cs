@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -23,6 +26,28 @@ internal static class TestSupport
             }
             return value;
         }
+    }
+
+    // The repository root, above tests/SoulchainLauncher.Tests/bin/<configuration>/net48.
+    internal static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+
+    // Starts a stand-in game server of its own on 127.0.0.1:port (stubs/GameServer/start.sh); returns its pid.
+    internal static int StartStandIn(int port, string arguments)
+    {
+        var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "GameServer", "start.sh") + "\" " + arguments) { UseShellExecute = false };
+        info.EnvironmentVariables["SOULCHAIN_GATEWAY"] = "127.0.0.1:" + port;
+        using (Process start = Process.Start(info)) { start.WaitForExit(); Assert.Equal(0, start.ExitCode); }
+        string home = Environment.GetEnvironmentVariable("SOULCHAIN_STUB_HOME") ?? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".soulchain-stub");
+        return int.Parse(File.ReadAllText(Path.Combine(home, "server-" + port + ".pid")).Trim());
+    }
+
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     internal static string NewDirectory(string name)

@@ -17,7 +17,6 @@ using Xunit;
 public class UpdateTests
 {
     private const string Kept = "Рабочая версия Soul Chain сохранена.";
-    private static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
     // The updater run here ends in a refusal: nothing signs a release for the maker's key, and a local manifest needs --allow-local-manifest.
     [Fact]
@@ -77,10 +76,10 @@ public class UpdateTests
     public void CheckWordsTheRefusedManifestOnceOnlyWhenAskedAndAnUpdateGoesToTheUpdater()
     {
         string shared = TestSupport.Gateway;
-        int port = FreePort();
+        int port = TestSupport.FreePort();
         string manifest = Path.Combine(TestSupport.NewDirectory("manifest"), "latest.json");
         File.WriteAllText(manifest, "{\"schema\":1,\"product\":\"soulchain\",\"environment\":\"public\",\"version\":\"0.1.0-beta.292\"}");
-        int server = StartStandIn(port, manifest);
+        int server = TestSupport.StartStandIn(port, "--manifest \"" + manifest + "\"");
         Environment.SetEnvironmentVariable("SOULCHAIN_GATEWAY", "127.0.0.1:" + port);
         try
         {
@@ -206,23 +205,5 @@ public class UpdateTests
         };
         timer.Start();
         return texts;
-    }
-
-    private static int StartStandIn(int port, string manifest)
-    {
-        var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "GameServer", "start.sh") + "\" --manifest \"" + manifest + "\"") { UseShellExecute = false };
-        info.EnvironmentVariables["SOULCHAIN_GATEWAY"] = "127.0.0.1:" + port;
-        using (Process start = Process.Start(info)) { start.WaitForExit(); Assert.Equal(0, start.ExitCode); }
-        string home = Environment.GetEnvironmentVariable("SOULCHAIN_STUB_HOME") ?? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".soulchain-stub");
-        return int.Parse(File.ReadAllText(Path.Combine(home, "server-" + port + ".pid")).Trim());
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
