@@ -38,7 +38,6 @@ internal static class GameServer
     private static readonly object Gate = new object();
     private static readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, Account> Sessions = new Dictionary<string, Account>(StringComparer.Ordinal);
-    private static readonly Dictionary<string, Account> LaunchCodes = new Dictionary<string, Account>(StringComparer.Ordinal);
     private static readonly List<Dictionary<string, object>> Lobbies = new List<Dictionary<string, object>>();
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     private static X509Certificate2 certificate;
@@ -198,11 +197,7 @@ internal static class GameServer
                 case "GET /auth/me":
                     return Ok("uid", account.Uid.ToString(), "username", account.Username, "nickname", account.Nickname, "role", account.Role);
                 case "POST /auth/launch-code":
-                {
-                    string code = NewToken();
-                    LaunchCodes[code] = account;
-                    return Ok("launchCode", code, "environment", environment, "activeBuild", activeBuild, "networkContract", networkContract);
-                }
+                    return Ok("launchCode", NewToken(), "environment", environment, "activeBuild", activeBuild, "networkContract", networkContract);
                 case "GET /account/lobbies":
                 {
                     int limit = 50, offset = 0;
