@@ -32,14 +32,16 @@ sealed partial class SoulchainLauncherForm : Form {
         TabPage NewPage(string title) { return new TabPage(title) { BackColor=Color.FromArgb(31,34,39), ForeColor=Color.White, Padding=new Padding(20) }; }
         TabPage BuildAccountPage() {
             var page=NewPage("АККАУНТ"); AddSectionTitle(page, "АККАУНТ SOUL CHAIN", 22);
-            accountIdentity.SetBounds(28,76,820,96); accountIdentity.Font=new Font("Segoe UI",12F); accountIdentity.ForeColor=Color.Gainsboro; page.Controls.Add(accountIdentity); RefreshAccountIdentity();
-            var primary=HubButton(owner.token==null?"ВОЙТИ":"СМЕНИТЬ НИКНЕЙМ",28,194,230,44,true);
-            var secondary=HubButton(owner.token==null?"СОЗДАТЬ АККАУНТ":"СМЕНИТЬ ЛОГИН",278,194,230,44,false);
-            var password=HubButton("СМЕНИТЬ ПАРОЛЬ",528,194,230,44,false); password.Visible=owner.token!=null;
-            primary.Click += delegate { if(owner.token==null) owner.ShowAccountDialog(false, null); else owner.ChangeAccount("nickname"); RefreshAccountIdentity(); };
-            secondary.Click += delegate { if(owner.token==null) owner.ShowAccountDialog(true, null); else owner.ChangeAccount("username"); RefreshAccountIdentity(); };
-            password.Click += delegate { owner.ChangeAccount("password"); RefreshAccountIdentity(); };
-            if(owner.token==null && CalneFen.Setup.ReleaseEnvironment.Current=="beta") { secondary.Visible=false; primary.Width=480; }
+            accountIdentity.SetBounds(28,76,820,96); accountIdentity.Font=new Font("Segoe UI",12F); accountIdentity.ForeColor=Color.Gainsboro; page.Controls.Add(accountIdentity);
+            var primary=HubButton("",28,194,230,44,true);
+            var secondary=HubButton("",278,194,230,44,false);
+            var password=HubButton("СМЕНИТЬ ПАРОЛЬ",528,194,230,44,false);
+            Action refreshAccount=delegate { bool signedIn=owner.token!=null; RefreshAccountIdentity(); primary.Text=signedIn?"СМЕНИТЬ НИКНЕЙМ":"ВОЙТИ"; secondary.Text=signedIn?"СМЕНИТЬ ЛОГИН":"СОЗДАТЬ АККАУНТ"; password.Visible=signedIn;
+                secondary.Visible=signedIn || CalneFen.Setup.ReleaseEnvironment.Current!="beta"; primary.Width=secondary.Visible?230:480; };
+            primary.Click += delegate { if(owner.token==null) owner.ShowAccountDialog(false, null); else owner.ChangeAccount("nickname"); refreshAccount(); };
+            secondary.Click += delegate { if(owner.token==null) owner.ShowAccountDialog(true, null); else owner.ChangeAccount("username"); refreshAccount(); };
+            password.Click += delegate { owner.ChangeAccount("password"); refreshAccount(); };
+            refreshAccount();
             page.Controls.Add(primary); page.Controls.Add(secondary); page.Controls.Add(password);
             return page;
         }
@@ -91,7 +93,7 @@ sealed partial class SoulchainLauncherForm : Form {
         void DrawTab(object sender, DrawItemEventArgs e) {
             TabControl tabs=(TabControl)sender; bool active=e.Index==tabs.SelectedIndex;
             using(var brush=new SolidBrush(active?Color.FromArgb(58,62,68):Color.FromArgb(35,38,43))) e.Graphics.FillRectangle(brush,e.Bounds);
-            TextRenderer.DrawText(e.Graphics,tabs.TabPages[e.Index].Text,new Font("Segoe UI",9F,FontStyle.Bold),e.Bounds,active?Color.White:Color.Silver,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+            using(var font=new Font("Segoe UI",9F,FontStyle.Bold)) TextRenderer.DrawText(e.Graphics,tabs.TabPages[e.Index].Text,font,e.Bounds,active?Color.White:Color.Silver,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
             if(active) using(var accent=new SolidBrush(Color.FromArgb(255,215,35))) e.Graphics.FillRectangle(accent,e.Bounds.Left,e.Bounds.Bottom-3,e.Bounds.Width,3);
         }
         void LoadPreferences() {

@@ -218,7 +218,7 @@ internal sealed partial class SoulchainLauncherForm : Form
             saveButton.Enabled = canSave;
             if (!complete) error.Text = "Выберите отдельную клавишу для каждого действия.";
             else if (conflicts > 0) error.Text = message;
-            else if (error.Text.StartsWith("Конфликт") || error.Text.StartsWith("Выберите")) error.Text = "";
+            else if (error.Text.StartsWith("Клавиша") || error.Text.StartsWith("Выберите")) error.Text = "";
             return canSave;
         }
     }

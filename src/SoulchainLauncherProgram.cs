@@ -366,7 +366,7 @@ internal static class SoulchainLauncherProgram {
                 } catch (ObjectDisposedException) {
                     break;
                 } catch (InvalidOperationException) {
-                    break;
+                    continue;
                 }
             }
         });

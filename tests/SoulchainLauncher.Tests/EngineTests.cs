@@ -61,6 +61,10 @@ public class EngineTests : IDisposable
         Assert.Equal(10, first.Run(root, "--check"));
         Assert.Equal(0, first.Run(root));
         Assert.Equal(0, first.Run(root, "--check"));
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(data), ".soulchain-component.json"), "");
+        Assert.Equal(10, first.Run(root, "--check"));
+        Assert.Equal(0, first.Run(root));
+        Assert.Equal(0, first.Run(root, "--check"));
 
         Assert.Equal(10, second.Run(root, "--check"));
         UnifiedCurrentState state = Current;

@@ -11,7 +11,8 @@ namespace CalneFen.Setup {
     return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
   }
 
-  public static bool Relaunch(string gameRoot, string manifest, bool allowLocal, bool updaterMode, bool relaunchLauncher = false) {
+  public static bool Relaunch(string gameRoot, string manifest, bool allowLocal, bool updaterMode, bool relaunchLauncher = false,
+   string expectedManifestSha256 = null, bool launchAfterUpdate = false) {
    try {
     var arguments = new StringBuilder();
     arguments.Append("--game-path ").Append(WindowsArguments.Quote(gameRoot));
@@ -19,6 +20,8 @@ namespace CalneFen.Setup {
     if(allowLocal) arguments.Append(" --allow-local-manifest");
     if(updaterMode) arguments.Append(" --updater-ui");
     if(relaunchLauncher) arguments.Append(" --relaunch-launcher");
+    if(!string.IsNullOrWhiteSpace(expectedManifestSha256)) arguments.Append(" --manifest-sha256 ").Append(WindowsArguments.Quote(expectedManifestSha256));
+    if(launchAfterUpdate) arguments.Append(" --launch-after-update");
     arguments.Append(" --accepted --auto-install");
     Process.Start(new ProcessStartInfo {
      FileName = Process.GetCurrentProcess().MainModule.FileName,

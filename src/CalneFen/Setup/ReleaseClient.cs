@@ -760,7 +760,7 @@ namespace CalneFen.Setup
             {
                 return false;
             }
-            foreach (char value in version)
+            foreach (char value in version.Substring("0.1.0-beta.".Length))
             {
                 if ((value < '0' || value > '9') && value != '.' && value != '-') return false;
             }

@@ -182,6 +182,8 @@ namespace CalneFen.Setup {
                     string found;
                     try { found = Path.GetFullPath(process.MainModule.FileName); }
                     catch (ArgumentException) { continue; }
+                    catch (System.ComponentModel.Win32Exception) { continue; }
+                    catch (InvalidOperationException) { continue; }
                     if (!found.StartsWith(expectedDirectory, StringComparison.OrdinalIgnoreCase) ||
                         !string.Equals(Path.GetFileName(found), "SoulchainLauncher.exe", StringComparison.OrdinalIgnoreCase)) continue;
                     if (!process.WaitForExit(Math.Max(0, graceMilliseconds))) {

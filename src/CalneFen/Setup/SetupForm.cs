@@ -77,7 +77,7 @@ namespace CalneFen.Setup {
      if(error == null) { Close(); return; }
      if(error is UnauthorizedAccessException && !Elevation.IsAdministrator() &&
       Elevation.Relaunch(options.GameRoot, options.ManifestSource, options.AllowUnsignedLocalManifest,
-       updaterMode, options.RelaunchLauncher)) { Close(); return; }
+       updaterMode, options.RelaunchLauncher, options.ExpectedManifestSha256, options.LaunchAfterUpdate)) { Close(); return; }
      detail.Text = SetupError.Describe(error);
      action.Text = "ПОВТОРИТЬ";
      action.Enabled = true;

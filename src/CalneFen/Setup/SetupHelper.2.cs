@@ -15,7 +15,7 @@ internal static class UnifiedRootShimContract
     internal static readonly string[] Names = new string[] { "DELTARUNE.exe", "SOUL CHAIN.exe" };
 
     internal static void Verify(string gameRoot, IEnumerable<InstalledAttestedFile> launcherFiles,
-        Action<string, string, long> verifyFile)
+        Action<string, string, long, string> verifyFile)
     {
         if (string.IsNullOrWhiteSpace(gameRoot)) { throw new ArgumentException("Не указан каталог игры.", "gameRoot"); }
         if (launcherFiles == null) { throw new InvalidDataException("Не найдена карта компонента launcher."); }
@@ -30,7 +30,7 @@ internal static class UnifiedRootShimContract
         {
             throw new InvalidDataException("Компонент launcher не содержит подписанный корневой загрузчик.");
         }
-        foreach (string name in Names) { verifyFile(gameRoot, name, file.size); }
+        foreach (string name in Names) { verifyFile(gameRoot, name, file.size, file.sha256); }
     }
 }
 internal sealed class UpdateCheckResult
@@ -80,7 +80,7 @@ internal static class UpdateHostLauncher
             if (relaunchLauncher) { arguments += " --relaunch-launcher"; }
         }
         ProcessStartInfo startInfo = new ProcessStartInfo { FileName = updateHost, Arguments = arguments, WorkingDirectory = gameRoot, UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(startInfo);
+        using (Process.Start(startInfo)) { }
     }
 }
 }
