@@ -367,6 +367,7 @@ internal static class SurveyOnlineBridge
     {
         using (localClient)
         {
+            bool responseStarted = false;
             try
             {
                 localClient.NoDelay = true;
@@ -596,7 +597,12 @@ internal static class SurveyOnlineBridge
                         }
                         else
                         {
-                            upstream.CopyTo(local);
+                            int copied;
+                            while ((copied = upstream.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                local.Write(buffer, 0, copied);
+                                responseStarted = true;
+                            }
                         }
                     }
                 }
@@ -610,8 +616,11 @@ internal static class SurveyOnlineBridge
                     byte[] response = Encoding.ASCII.GetBytes(
                         "HTTP/1.1 502 Bad Gateway\r\nContent-Type: application/json\r\n" +
                         "Connection: close\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                    localClient.GetStream().Write(response, 0, response.Length);
-                    localClient.GetStream().Write(body, 0, body.Length);
+                    if (!responseStarted)
+                    {
+                        localClient.GetStream().Write(response, 0, response.Length);
+                        localClient.GetStream().Write(body, 0, body.Length);
+                    }
                 }
                 catch { }
                 Log("REQUEST_FAILED " + ex.GetType().Name + ": " + ex.Message);

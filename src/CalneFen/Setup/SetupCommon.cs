@@ -275,8 +275,8 @@ namespace CalneFen.Setup
             {
                 string windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 string root = Path.GetPathRoot(windowsFolder);
-                var volumeName = new StringBuilder(2);
-                var fileSystemName = new StringBuilder(2);
+                var volumeName = new StringBuilder(261);
+                var fileSystemName = new StringBuilder(261);
                 uint serial;
                 uint maxComponent;
                 uint flags;
