@@ -19,8 +19,8 @@ internal sealed partial class SoulchainLauncherForm : Form
     private HashSet<string> SoulchainProcessCandidates()
     {
         var candidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        string bridgeExe = Path.Combine(root, "SoulChain", "runtime", "DELTARUNE.exe");
-        if (File.Exists(bridgeExe)) candidates.Add(Path.GetFullPath(bridgeExe));
+        string runtimeRunner = Path.Combine(root, "SoulChain", "runtime", "DELTARUNE.exe");
+        if (File.Exists(runtimeRunner)) candidates.Add(Path.GetFullPath(runtimeRunner));
         var runners = new HashSet<string>(new[] { "castle-town", "boss-ch1", "boss-ch2", "boss-ch3", "boss-ch4", "boss-ch5" }, StringComparer.OrdinalIgnoreCase);
         var state = Path.Combine(CalneFen.Setup.ReleaseEnvironment.InstallRoot(root), "current.json");
         if (!File.Exists(state)) return candidates;

@@ -607,11 +607,11 @@ namespace CalneFen.Setup
                     yield return alternate;
                 }
 
-                Uri fiasMirror;
-                if (ReleaseEnvironment.TryGetCdnReleaseUrl(primary, out fiasMirror) &&
-                    seen.Add(fiasMirror.AbsoluteUri))
+                Uri cdnMirror;
+                if (ReleaseEnvironment.TryGetCdnReleaseUrl(primary, out cdnMirror) &&
+                    seen.Add(cdnMirror.AbsoluteUri))
                 {
-                    yield return fiasMirror;
+                    yield return cdnMirror;
                 }
                 yield break;
             }
@@ -662,11 +662,11 @@ namespace CalneFen.Setup
                 }
 
                 // Never depend on one first-party host for a fresh install.
-                Uri fiasMirror;
-                if (ReleaseEnvironment.TryGetCdnReleaseUrl(gatewayMirror, out fiasMirror) &&
-                    seen.Add(fiasMirror.AbsoluteUri))
+                Uri cdnMirror;
+                if (ReleaseEnvironment.TryGetCdnReleaseUrl(gatewayMirror, out cdnMirror) &&
+                    seen.Add(cdnMirror.AbsoluteUri))
                 {
-                    yield return fiasMirror;
+                    yield return cdnMirror;
                 }
                 yield break;
             }
@@ -683,10 +683,10 @@ namespace CalneFen.Setup
                     {
                         yield return alternate;
                     }
-                    Uri fiasMirror;
-                    if (ReleaseEnvironment.TryGetCdnReleaseUrl(primary, out fiasMirror) && seen.Add(fiasMirror.AbsoluteUri))
+                    Uri cdnMirror;
+                    if (ReleaseEnvironment.TryGetCdnReleaseUrl(primary, out cdnMirror) && seen.Add(cdnMirror.AbsoluteUri))
                     {
-                        yield return fiasMirror;
+                        yield return cdnMirror;
                     }
                 }
                 if (ReleaseEnvironment.IsCdnReleaseHost(primary))
