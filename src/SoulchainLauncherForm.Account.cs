@@ -119,11 +119,10 @@ internal sealed partial class SoulchainLauncherForm : Form
 
     private void RestoreLauncherAfterGame(int generation)
     {
-        MethodInvoker restore = null;
         ShutdownResidentAgentSession();
         try
         {
-            restore = delegate
+            MethodInvoker restore = delegate
             {
                 lock (gameSessionLock) { if (generation != gameSessionGeneration) return; }
                 lock (updateStateLock)

@@ -157,32 +157,28 @@ internal sealed partial class SoulchainLauncherForm : Form
 
     private void PublishUpdateProgress(int percent, string detail)
     {
-        MethodInvoker publish = null;
         try
         {
-            if (publish == null)
+            MethodInvoker publish = delegate
             {
-                publish = delegate
+                int value = Math.Max(0, Math.Min(100, percent));
+                string text = detail ?? "";
+                bool terminal = value >= 100
+                    && IsTerminalUpdateDetail(text);
+                if (value >= 100 && !terminal)
                 {
-                    int value = Math.Max(0, Math.Min(100, percent));
-                    string text = detail ?? "";
-                    bool terminal = value >= 100
-                        && IsTerminalUpdateDetail(text);
-                    if (value >= 100 && !terminal)
-                    {
-                        value = 99;
-                    }
-                    updateProgress = terminal ? 100 : Math.Min(99, Math.Max(updateProgress, value));
-                    if (!string.IsNullOrWhiteSpace(text))
-                    {
-                        updateDetail = text;
-                    }
-                    launcherStatus = string.IsNullOrWhiteSpace(updateDetail)
-                        ? "ОБНОВЛЕНИЕ SOUL CHAIN…"
-                        : updateDetail;
-                    Invalidate();
-                };
-            }
+                    value = 99;
+                }
+                updateProgress = terminal ? 100 : Math.Min(99, Math.Max(updateProgress, value));
+                if (!string.IsNullOrWhiteSpace(text))
+                {
+                    updateDetail = text;
+                }
+                launcherStatus = string.IsNullOrWhiteSpace(updateDetail)
+                    ? "ОБНОВЛЕНИЕ SOUL CHAIN…"
+                    : updateDetail;
+                Invalidate();
+            };
             BeginInvoke(publish);
         }
         catch (InvalidOperationException)
@@ -241,19 +237,15 @@ internal sealed partial class SoulchainLauncherForm : Form
 
     private void ResetUpdateProgressAfterBootstrap()
     {
-        MethodInvoker reset = null;
         try
         {
-            if (reset == null)
+            MethodInvoker reset = delegate
             {
-                reset = delegate
-                {
-                    updateProgress = 0;
-                    updateDetail = "ПРОДОЛЖЕНИЕ УСТАНОВКИ…";
-                    launcherStatus = updateDetail;
-                    Invalidate();
-                };
-            }
+                updateProgress = 0;
+                updateDetail = "ПРОДОЛЖЕНИЕ УСТАНОВКИ…";
+                launcherStatus = updateDetail;
+                Invalidate();
+            };
             BeginInvoke(reset);
         }
         catch (InvalidOperationException)
@@ -787,29 +779,25 @@ internal sealed partial class SoulchainLauncherForm : Form
             }
             Task.Run(delegate
             {
-                MethodInvoker invoke = null;
                 Process successor = WaitForSoulchainSuccessor(
                     exitedId, generation, successorNotBeforeUtc);
                 if (successor != null)
                 {
                     try
                     {
-                        if (invoke == null)
+                        MethodInvoker invoke = delegate
                         {
-                            invoke = delegate
+                            lock (gameSessionLock)
                             {
-                                lock (gameSessionLock)
+                                if (generation != gameSessionGeneration)
                                 {
-                                    if (generation != gameSessionGeneration)
-                                    {
-                                        successor.Dispose();
-                                        return;
-                                    }
-                                    gameSessionProcessIds.Add(successor.Id);
+                                    successor.Dispose();
+                                    return;
                                 }
-                                TrackGameProcess(successor, true, generation);
-                            };
-                        }
+                                gameSessionProcessIds.Add(successor.Id);
+                            }
+                            TrackGameProcess(successor, true, generation);
+                        };
                         BeginInvoke(invoke);
                     }
                     catch (InvalidOperationException)

@@ -394,15 +394,8 @@ namespace CalneFen.Setup
                 SetupLog.Write("Параллельная загрузка " + label + " недоступна (" +
                     SetupError.Describe(failure) + "). Используется обычная докачка с " +
                     fallbackBytes + " байта.");
-                try
-                {
-                    Download(uri, destination, expectedSize, label, transferProgress);
-                    DeleteRangeParts(parts);
-                }
-                catch
-                {
-                    throw;
-                }
+                Download(uri, destination, expectedSize, label, transferProgress);
+                DeleteRangeParts(parts);
             }
         }
 
@@ -1088,10 +1081,8 @@ namespace CalneFen.Setup
             if (IsDirectGateway(uri)) request.Proxy = null;
             // Re-read and bind the route for every request. The first physical connection failure
             // permanently enables the system route.
-            bool lockTaken = false;
-            try
+            lock (routeLock)
             {
-                Monitor.Enter(routeLock, ref lockTaken);
                 if (systemFallbackEnabled)
                 {
                     request.ServicePoint.BindIPEndPointDelegate = null;
@@ -1103,10 +1094,6 @@ namespace CalneFen.Setup
                 {
                     ConfigureRoute(request);
                 }
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(routeLock);
             }
             request.UserAgent = "Deltarune Survey Online/0.1.0-beta.253";
             if (WineMonoCertificateTrust.IsWineMono)
@@ -1292,10 +1279,8 @@ namespace CalneFen.Setup
         private void EnableSystemFallbackAfterRouteFailure(WebException error)
         {
             if (!IsRouteFailure(error)) return;
-            bool lockTaken = false;
-            try
+            lock (routeLock)
             {
-                Monitor.Enter(routeLock, ref lockTaken);
                 if (!systemFallbackEnabled)
                 {
                     physicalRouteFailures++;
@@ -1304,10 +1289,6 @@ namespace CalneFen.Setup
                     SetupLog.Write("Прямое соединение через Ethernet/Wi-Fi прервалось; включён резервный системный маршрут. " +
                         "Докачка продолжится с принятого байта.");
                 }
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(routeLock);
             }
         }
 
