@@ -64,8 +64,8 @@ internal sealed partial class SoulchainLauncherForm : Form
             if (!TryReadKeyCode(GetIni("controls", "chat", Defaults["chat"].ToString()), out chat)) chat = Defaults["chat"];
             if (!TryReadKeyCode(GetIni("controls", "teleports", Defaults["teleports"].ToString()), out teleports)) teleports = Defaults["teleports"];
             // одноразовые проверяемые исправления; повторные вызовы не меняют подтверждённый выбор
-            if (chat == 114 && teleports == 114) SetIni("controls", "teleports", Defaults["teleports"].ToString());
-            if (schema < 4 && teleports == 115) SetIni("controls", "teleports", Defaults["teleports"].ToString());
+            if (chat == (int)Keys.F3 && teleports == (int)Keys.F3) SetIni("controls", "teleports", Defaults["teleports"].ToString());
+            if (schema < 4 && teleports == (int)Keys.F4) SetIni("controls", "teleports", Defaults["teleports"].ToString());
             SetIni("soulchain", "controls_schema", "4");
             WriteIni();
         }
